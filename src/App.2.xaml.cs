@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Alretix.Updater;
+
+public partial class App : Application
+{
+}
