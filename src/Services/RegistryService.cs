@@ -404,7 +404,7 @@ public static class RegistryService
                     // from the AR, NGEMagic and NGEMagicUpdater segments.
                     var ngdAio = key.GetValue(NGEAIO) as string;
                     if (!string.IsNullOrWhiteSpace(ngdAio))
-                        GameInstallation.AddTo(installations, Path.Combine(ngdAio, AR, NGEMagic, NGEMagicUpdater), region);
+                        GameInstallation.AddTo(installations, Path.Combine(ngdAio, RuntimeConstants.AR, NGEMagic, NGEMagicUpdater), region);
                 }
             }
 
@@ -536,7 +536,7 @@ public static class RegistryService
 
             foreach (var installDir in installDirs)
             {
-                var installationPath = Path.Combine(libPath, SteamSteamapps, SteamCommon, installDir, AR, NGEMagic, NGEMagicUpdater);
+                var installationPath = Path.Combine(libPath, SteamSteamapps, SteamCommon, installDir, RuntimeConstants.AR, NGEMagic, NGEMagicUpdater);
                 // A path is yielded only when the updater executable exists in it.
                 if (File.Exists(Path.Combine(installationPath, ARPath.NGEMagicUpdaterExe)))
                     yield return installationPath;

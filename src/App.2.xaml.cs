@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace Alretix.Updater;
-
-public partial class App : Application
-{
-}
