@@ -103,7 +103,7 @@ public sealed partial class DownloadTransport
                     file.Value.TryGetProperty("sha256", out var sha256) ? sha256.GetString() : null);
         }
         catch (Exception exception) when (!cancellation.IsCancellationRequested &&
-            (IsTransient(exception) || exception is JsonException or KeyNotFoundException or InvalidOperationException))
+            (IsTransient(exception) || exception is JsonException or KeyNotFoundException or InvalidOperationException or FormatException))
         {
             files = null;
         }
