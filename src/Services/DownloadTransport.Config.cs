@@ -30,11 +30,7 @@ public sealed partial class DownloadTransport
                 return relayEnabled;
             try
             {
-                using var link = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
-                link.CancelAfter(idleLimit);
-                using var response = await httpClient.GetAsync(relayAddress, link.Token);
-                response.EnsureSuccessStatusCode();
-                var json = await response.Content.ReadAsStringAsync(link.Token);
+                var json = await FetchTextAsync(relayAddress, cancellation);
                 if (ApplyConfig(json))
                 {
                     configExpiry = DateTimeOffset.UtcNow + ConfigLifetime;
@@ -91,11 +87,7 @@ public sealed partial class DownloadTransport
         Dictionary<string, (long Size, string? Md5, string? Sha256)>? files = null;
         try
         {
-            using var link = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
-            link.CancelAfter(idleLimit);
-            using var response = await httpClient.GetAsync(new Uri(origin, ManifestPath), link.Token);
-            response.EnsureSuccessStatusCode();
-            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(link.Token));
+            using var document = JsonDocument.Parse(await FetchTextAsync(new Uri(origin, ManifestPath), cancellation));
             files = new Dictionary<string, (long Size, string? Md5, string? Sha256)>(StringComparer.Ordinal);
             foreach (var file in document.RootElement.EnumerateObject())
                 files[file.Name] = (file.Value.GetProperty("size").GetInt64(),
@@ -109,5 +101,17 @@ public sealed partial class DownloadTransport
         }
         manifestCache[key] = (files, DateTimeOffset.UtcNow + (files == null ? FailedConfigLifetime : ManifestLifetime));
         return files;
+    }
+
+    /// <summary>
+    /// One GET within the idle limit; a failed status throws.
+    /// </summary>
+    async Task<string> FetchTextAsync(Uri url, CancellationToken cancellation)
+    {
+        using var link = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        link.CancelAfter(idleLimit);
+        using var response = await httpClient.GetAsync(url, link.Token);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsStringAsync(link.Token);
     }
 }
