@@ -133,10 +133,10 @@ public partial class AnnouncementWindow : Window
 
     private void AppendAnnouncementContent(Panel host, string content)
     {
-        // Start markers are rewritten as end markers, leaving one marker spelling before the text
-        // is split on line feeds.
+        // Markers left in the text are removed before it is split on line feeds, so none is shown.
         var lines = content
-            .Replace("@@UPDATER_PROMOTION_START@@", "@@UPDATER_PROMOTION_END@@")
+            .Replace("@@UPDATER_PROMOTION_START@@", string.Empty)
+            .Replace("@@UPDATER_PROMOTION_END@@", string.Empty)
             .Split('\n');
 
         foreach (var rawLine in lines)

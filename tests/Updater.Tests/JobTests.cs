@@ -48,6 +48,7 @@ public sealed class JobTests(ServerFixture fixture)
         Assert.Equal(2, files.Count);
         Assert.Equal(NewProgram, File.ReadAllBytes(Path.Combine(target, "lib", "part.txt")));
         Assert.Equal(100, progress[^1]);
+        Assert.Equal(2, (await service.ExtractZipAsync(package, fixture.TempFolder(), null)).Count);
         Assert.False(File.Exists(stale));
         Assert.True(File.Exists(package));
     }
