@@ -71,12 +71,14 @@ internal sealed class SingleInstanceMutex : IDisposable
         isOwned = result is WaitObject0 or WaitAbandoned;
         if (!isOwned)
         {
+            // Read before Dispose, whose close call overwrites the saved last error.
+            int error = Marshal.GetLastWin32Error();
             mutexHandle.Dispose();
             if (result == WaitTimeout)
             {
                 throw new TimeoutException(StringTable.GetString262());
             }
-            throw new Win32Exception(Marshal.GetLastWin32Error());
+            throw new Win32Exception(error);
         }
     }
 

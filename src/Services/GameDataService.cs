@@ -354,8 +354,8 @@ public sealed partial class GameDataService
                     await Task.Run(() => Validate(staging, groupManifest, region));
                     // The game is closed again because it may have been started during the
                     // download.
-                    await PrepareAsync();
                     await waitForResume();
+                    await PrepareAsync();
                     reportProgress?.Invoke(99);
                     report(StringTable.GetString682()+prefix);
                     // Active moves to rollback and staging moves into place. If that second move
