@@ -60,24 +60,24 @@ internal static class CryptoHelpers {
         using var memoryStream = new MemoryStream();
         // Six-byte header reused for every field: a 2-byte big-endian key length followed by a
         // 4-byte big-endian value length.
-        Span<byte> span = [0, 0, 0, 0, 0, 0];
+        Span<byte> header = [0, 0, 0, 0, 0, 0];
         foreach (var (key, value) in fields)
         {
-            var bytes = Encoding.UTF8.GetBytes(key);
-            var bytes2 = Encoding.UTF8.GetBytes(value);
+            var keyBytes = Encoding.UTF8.GetBytes(key);
+            var valueBytes = Encoding.UTF8.GetBytes(value);
             // Keys must be non-empty and fit in 16 bits; values are capped at 65536 bytes even
             // though the header field is 32 bits wide.
-            if (bytes.Length is < 1 or > ushort.MaxValue || bytes2.Length > 65536)
+            if (keyBytes.Length is < 1 or > ushort.MaxValue || valueBytes.Length > 65536)
             {
                 throw new CryptographicException(StringTable.GetString89());
             }
-            BinaryPrimitives.WriteUInt16BigEndian(span, (ushort)bytes.Length);
-            BinaryPrimitives.WriteUInt32BigEndian(span[2..], (uint)bytes2.Length);
+            BinaryPrimitives.WriteUInt16BigEndian(header, (ushort)keyBytes.Length);
+            BinaryPrimitives.WriteUInt32BigEndian(header[2..], (uint)valueBytes.Length);
             // Example: key "ab", value "xyz" emits 00 02 00 00 00 03 then the five UTF-8 bytes, 11
             // bytes in all; the length prefixes keep ("a","bc") and ("ab","c") distinct.
-            memoryStream.Write(span);
-            memoryStream.Write(bytes);
-            memoryStream.Write(bytes2);
+            memoryStream.Write(header);
+            memoryStream.Write(keyBytes);
+            memoryStream.Write(valueBytes);
         }
         return memoryStream.ToArray();
     }
