@@ -61,9 +61,9 @@ public static class MachineKeyService
     /// Opens the key, or creates it when create is true, then signs a fixed proof string and
     /// verifies it. This shows the provider can really sign before the key is reported.
     /// </summary>
-    private static KeyMaterial ExportKey(KeyCandidate c, bool create = true)
+    private static KeyMaterial ExportKey(KeyCandidate candidate, bool create = true)
     {
-        using var key = create ? CreateKey(c.Provider, c.KeyName2) : CngKey.Open(c.KeyName2, c.Provider);
+        using var key = create ? CreateKey(candidate.Provider, candidate.KeyName) : CngKey.Open(candidate.KeyName, candidate.Provider);
         using var rsa = new RSACng(key);
         var publicKey = rsa.ExportSubjectPublicKeyInfo();
         var proofData = Encoding.UTF8.GetBytes(StringTable.GetString378());
@@ -76,14 +76,14 @@ public static class MachineKeyService
             // treats it as recoverable and keeps its diagnostic.
             throw new KeyStorageUnusableException(
                 StringTable.GetString379(),
-                c.Label + StringTable.GetString380());
+                candidate.Label + StringTable.GetString380());
         }
 
         return new KeyMaterial
         {
             PublicKey = Convert.ToBase64String(publicKey),
             KeyId = Convert.ToHexString(SHA256.HashData(publicKey)).ToLowerInvariant(),
-            KeyAlgorithm = c.Algorithm,
+            KeyAlgorithm = candidate.Algorithm,
         };
     }
 
@@ -230,13 +230,13 @@ public static class MachineKeyService
         public KeyCandidate(CngProvider provider, string keyName, string algorithm, string label)
         {
             Provider = provider;
-            KeyName2 = keyName;
+            KeyName = keyName;
             Algorithm = algorithm;
             Label = label;
         }
 
         public CngProvider Provider { get; }
-        public string KeyName2 { get; }
+        public string KeyName { get; }
         public string Algorithm { get; }
         public string Label { get; }
     }
@@ -278,7 +278,7 @@ public static class MachineKeyService
     public static KeyMaterial GetCurrent()
     {
         var boundKeyId = RegistryService.LoadBoundKeyId();
-        return ResolveKeyMaterial(boundKeyId, KeyCandidates, candidate => CngKey.Exists(candidate.KeyName2, candidate.Provider), ExportKey);
+        return ResolveKeyMaterial(boundKeyId, KeyCandidates, candidate => CngKey.Exists(candidate.KeyName, candidate.Provider), ExportKey);
     }
 
     public static string Sign(string payload, string keyAlgorithm, string expectedKeyId = null)
@@ -291,7 +291,7 @@ public static class MachineKeyService
         {
             // The key is only opened, never created, so it must already exist from an earlier
             // GetCurrent.
-            using var key = CngKey.Open(candidate.KeyName2, candidate.Provider);
+            using var key = CngKey.Open(candidate.KeyName, candidate.Provider);
             using var rsa = new RSACng(key);
             // The comparison is ordinal, so expectedKeyId must be in the same lowercase hex form
             // that ExportKey produces.

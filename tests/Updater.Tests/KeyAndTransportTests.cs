@@ -11,7 +11,7 @@ public sealed class MachineKeyResolutionTests
     private static readonly KeyCandidate Software = new(new CngProvider("sw"), "sw-key", "SW-ALG", "SW");
     private static readonly KeyCandidate[] Candidates = [Tpm, Software];
 
-    private static KeyMaterial Material(KeyCandidate candidate) => new() { KeyId = candidate.KeyName2 + "-id", KeyAlgorithm = candidate.Algorithm };
+    private static KeyMaterial Material(KeyCandidate candidate) => new() { KeyId = candidate.KeyName + "-id", KeyAlgorithm = candidate.Algorithm };
 
     /// <summary>Key storage with the given keys; one that is unusable fails to open.</summary>
     private static KeyMaterial Resolve(string bound, KeyCandidate[] existing, KeyCandidate[]? unusable = null, List<string>? calls = null) =>
