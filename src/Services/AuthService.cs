@@ -28,7 +28,7 @@ public class AuthService
     private readonly Func<MachineKeyService.KeyMaterial> _machineKeySource;
     /// <summary>
     /// Takes the payload, the key algorithm and the key id, in that order, and returns the
-    /// signature text used by the transform rule.
+    /// signature text used by the signing key.
     /// </summary>
     private readonly Func<string, string, string, string> _signPayload;
     private readonly Action<AuthorizationState> _saveAuthState;
@@ -93,7 +93,7 @@ public class AuthService
             var machineKey = _machineKeySource();
             var nonce = StringTable.GetString36();
             using var client = new SecureSessionClient(nonce, groupId, cardNumber,
-                new TransformRule(machineKey.PublicKey, machineKey.KeyId, machineKey.KeyAlgorithm,
+                new SigningKey(machineKey.PublicKey, machineKey.KeyId, machineKey.KeyAlgorithm,
                     payload => _signPayload(payload, machineKey.KeyAlgorithm, machineKey.KeyId)),
                 SendRawAsync,
                 _keyParameters ?? SignedResponseVerifier.LoadPinnedPublicKey());
@@ -246,7 +246,7 @@ public class AuthService
     /// <summary>
     /// A non-success status is not thrown here; its code is returned together with the raw body.
     /// </summary>
-    private async Task<NamedCount> SendRawAsync(string apiPath, string bodyJson, CancellationToken callerCancellation)
+    private async Task<RawResponse> SendRawAsync(string apiPath, string bodyJson, CancellationToken callerCancellation)
     {
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(callerCancellation);
         // The request ends when the caller cancels or when the client's own timeout elapses,
