@@ -11,8 +11,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO;
 using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 using Resources;
@@ -73,12 +71,12 @@ public sealed partial class GameDataService
     }
 
     /// <summary>
-    /// Checks a manifest file name rather than hashing anything. It rejects null, empty and three
+    /// Checks a manifest file name and returns it. It rejects null, empty and three
     /// fixed values, and any character outside ASCII letters, digits, '-', '.' and '_'. A name
     /// therefore holds no directory separator, so Path.Combine with it always lands directly inside
     /// the given folder.
     /// </summary>
-    static string Sha(JToken? token)
+    static string CheckedFileName(JToken? token)
     {
         var value = (string?)token ?? throw new InvalidDataException(StringTable.GetString317());
         if (value.Length==0 || value==StringTable.GetString288() || value==StringTable.GetString318() || value==StringTable.GetString319() || value.Any(c => !char.IsAsciiLetterOrDigit(c) && c!='-' && c!='.' && c!='_'))
@@ -106,7 +104,7 @@ public sealed partial class GameDataService
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (JToken manifestFile in manifestFiles)
         {
-            var name = Sha(manifestFile[StringTable.GetString121()]);
+            var name = CheckedFileName(manifestFile[StringTable.GetString121()]);
             if (!names.Add(name)) throw new InvalidDataException(StringTable.GetString328());
             var path = Path.Combine(directory, name);
             // A missing size or hash field reads as null, which never equals the real length or
@@ -250,9 +248,7 @@ public sealed partial class GameDataService
         JObject? manifest = null;
         await Retry(async () =>
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(UpdateService.BaseDownloadUrl), StringTable.GetString672()));
-            request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
-            var text = await DownloadTransport.Shared.GetStringAsync(request.RequestUri!, true, default);
+            var text = await DownloadTransport.Shared.GetStringAsync(new Uri(new Uri(UpdateService.BaseDownloadUrl), StringTable.GetString672()), true, default);
             manifest = JObject.Parse(text);
             // The manifest must carry format number 1 and a non-empty group object. A failed check
             // throws inside Retry, so the fetch is attempted again.
@@ -337,9 +333,9 @@ public sealed partial class GameDataService
                     // The archive's length and hash are checked again locally, whatever the
                     // transport already checked.
                     if (new FileInfo(archivePath).Length!=(long?)archive[StringTable.GetString329()] || (await Task.Run(() => Sha(archivePath))!=(string?)archive[StringTable.GetString330()])) throw new InvalidDataException(StringTable.GetString677());
-                    // Only the names listed in the manifest, already checked by Sha, plus the
+                    // Only the names listed in the manifest, already checked by CheckedFileName, plus the
                     // manifest file may come out of the archive.
-                    var expected = groupManifest[StringTable.GetString326()]!.Select(x => Sha(x[StringTable.GetString121()])).Append(StringTable.GetString319()).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                    var expected = groupManifest[StringTable.GetString326()]!.Select(x => CheckedFileName(x[StringTable.GetString121()])).Append(StringTable.GetString319()).ToHashSet(StringComparer.OrdinalIgnoreCase);
                     report(StringTable.GetString678()+prefix);
                     using var zip = System.IO.Compression.ZipFile.OpenRead(archivePath);
                     var extracted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
