@@ -333,8 +333,8 @@ public sealed partial class GameDataService
                     // The archive's length and hash are checked again locally, whatever the
                     // transport already checked.
                     if (new FileInfo(archivePath).Length!=(long?)archive[StringTable.GetString329()] || (await Task.Run(() => Sha(archivePath))!=(string?)archive[StringTable.GetString330()])) throw new InvalidDataException(StringTable.GetString677());
-                    // Only the names listed in the manifest, already checked by CheckedFileName, plus the
-                    // manifest file may come out of the archive.
+                    // Only the names listed in the manifest, already checked by CheckedFileName,
+                    // plus the manifest file may come out of the archive.
                     var expected = groupManifest[StringTable.GetString326()]!.Select(x => CheckedFileName(x[StringTable.GetString121()])).Append(StringTable.GetString319()).ToHashSet(StringComparer.OrdinalIgnoreCase);
                     report(StringTable.GetString678()+prefix);
                     using var zip = System.IO.Compression.ZipFile.OpenRead(archivePath);
