@@ -180,7 +180,7 @@ public static class DomainBlocker
             // The handle is closed before ipconfig runs, and the flush happens even when nothing
             // changed.
             hosts.Dispose();
-            return new(changed, backup, FlushDnsWithTimeout());
+            return new(changed, backup, FlushDnsCache());
         }
     }
 
@@ -244,7 +244,7 @@ public static class DomainBlocker
     /// 安全刷新 DNS 缓存：无弹窗，捕获所有异常
     /// </summary>
     /// <returns>是否刷新成功（退出码为 0 = true，失败 = false）</returns>
-    private static bool FlushDnsWithTimeout()
+    private static bool FlushDnsCache()
     {
         try
         {
