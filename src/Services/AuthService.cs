@@ -112,7 +112,7 @@ public class AuthService
                 // A missing field casts to null, which fails the check below just as any value
                 // other than 6 does.
                 int? tokenProtocol = (int?)JObject.Parse(payloadJson)[StringTable.GetString66()];
-                if (tokenProtocol != 6)
+                if (tokenProtocol != MachineKeyService.ProtocolVersion)
                     return Error(StringTable.GetString539(), StringTable.GetString189(), StringTable.GetString35());
                 // Equal times fail as well, because both expiries must be strictly after server
                 // time.

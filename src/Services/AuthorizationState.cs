@@ -83,7 +83,7 @@ public sealed class AuthorizationState
         // The expiry claim is multiplied by 1000 before comparing, so a claim of 1700 must match
         // TokenExpiresAt 1700000. A missing claim yields null and fails the comparison.
         if ((int?)tokenPayload[StringTable.GetString265()] != 2 ||
-            (int?)tokenPayload[StringTable.GetString66()] != 6 ||
+            (int?)tokenPayload[StringTable.GetString66()] != MachineKeyService.ProtocolVersion ||
             (string?)tokenPayload[StringTable.GetString55()] != GroupId ||
             (string?)tokenPayload[StringTable.GetString56()] != CardNumber ||
             (string?)tokenPayload[StringTable.GetString42()] != KeyId ||
