@@ -370,7 +370,7 @@ public sealed partial class DownloadTransport : IDisposable
             // A null listed hash compared against a non-empty expectation fails string.Equals, so
             // that origin is not added.
             if (files != null && files.TryGetValue(request, out var listed) &&
-                expected.Matches(listed.Item1, listed.Item2!, listed.Item3!))
+                expected.Matches(listed.Size, listed.Md5!, listed.Sha256!))
                 matches.Add(origin);
         }
         return [.. matches];

@@ -402,9 +402,9 @@ public static class RegistryService
 
                     // Only a non-blank string contributes; the install path is built beneath it
                     // from the AR, NGEMagic and NGEMagicUpdater segments.
-                    var ngdAio = key.GetValue(NGEAIO) as string;
-                    if (!string.IsNullOrWhiteSpace(ngdAio))
-                        GameInstallation.AddTo(installations, Path.Combine(ngdAio, RuntimeConstants.AR, NGEMagic, NGEMagicUpdater), region);
+                    var gameRoot = key.GetValue(NGEAIO) as string;
+                    if (!string.IsNullOrWhiteSpace(gameRoot))
+                        GameInstallation.AddTo(installations, Path.Combine(gameRoot, RuntimeConstants.AR, NGEMagic, NGEMagicUpdater), region);
                 }
             }
 
