@@ -35,10 +35,10 @@ public sealed record GameInstallation(string Path, string Region)
             return;
         }
 
-        // The same segment is combined three times, giving a folder three levels below path.
-        var dataPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(
+        // The parent segment is combined three times, giving the game root three levels above path.
+        var gameRoot = System.IO.Path.GetFullPath(System.IO.Path.Combine(
             path, StringTable.GetString318(), StringTable.GetString318(), StringTable.GetString318()));
-        var detectedRegion = region ?? DetectDataRegionFromFiles(dataPath) ?? FallbackDataRegion(path);
+        var detectedRegion = region ?? DetectDataRegionFromFiles(gameRoot) ?? FallbackDataRegion(path);
         installations.Add(new GameInstallation(path, detectedRegion));
     }
 
