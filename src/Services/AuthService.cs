@@ -39,11 +39,11 @@ public class AuthService
     /// <summary>
     /// When null, the pinned key from SignedResponseVerifier is loaded on each attempt instead.
     /// </summary>
-    private readonly System.Nullable<ECParameters> _keyParameters;
+    private readonly ECParameters? _keyParameters;
 
     internal AuthService(HttpClient http, Func<MachineKeyService.KeyMaterial> machineKeySource,
         Func<string, string, string, string> signPayload, Action<AuthorizationState> saveAuthState,
-        Func<IDisposable> mutexScope, System.Nullable<ECParameters> keyParameters = default)
+        Func<IDisposable> mutexScope, ECParameters? keyParameters = default)
     {
         _http = http;
         _machineKeySource = machineKeySource;

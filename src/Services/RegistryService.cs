@@ -726,19 +726,12 @@ public static class RegistryService
     /// </summary>
     public static void SetSystemHardwareGPUScheduling(bool enabled)
     {
-        try
+        using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", true);
+        if (key is not null)
         {
-            using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", true);
-            if (key is not null)
-            {
-                // Writes 2 to enable and 1 to disable, matching the value
-                // GetSystemHardwareGPUScheduling treats as on.
-                key.SetValue("HwSchMode", enabled ? 2 : 1, RegistryValueKind.DWord);
-            }
-        }
-        catch (Exception ex)
-        {
-            throw;
+            // Writes 2 to enable and 1 to disable, matching the value
+            // GetSystemHardwareGPUScheduling treats as on.
+            key.SetValue("HwSchMode", enabled ? 2 : 1, RegistryValueKind.DWord);
         }
     }
 }
