@@ -357,7 +357,7 @@ public sealed partial class DownloadTransport : IDisposable
         if (!expected.HasExpectations || !Eligible(url) || !url.Host.Equals(StringTable.GetString306(), StringComparison.OrdinalIgnoreCase))
             return [];
         _ = await RefreshConfigAsync(cancellation, false);
-        var request = Uri.UnescapeDataString(url.AbsolutePath.TrimStart('/'));
+        var manifestKey = Uri.UnescapeDataString(url.AbsolutePath.TrimStart('/'));
         var matches = new List<Uri>();
         var origins = mirrorRoutes;
         for (var i = 0; i < origins.Length; i++)
@@ -369,7 +369,7 @@ public sealed partial class DownloadTransport : IDisposable
             var files = await FetchManifestAsync(origin, cancellation);
             // A null listed hash compared against a non-empty expectation fails string.Equals, so
             // that origin is not added.
-            if (files != null && files.TryGetValue(request, out var listed) &&
+            if (files != null && files.TryGetValue(manifestKey, out var listed) &&
                 expected.Matches(listed.Size, listed.Md5!, listed.Sha256!))
                 matches.Add(origin);
         }
